@@ -41,9 +41,9 @@ namespace GlobalScreensaverService
                 run.Send(SessionChangeReason.SessionLogon);
                 run.Send(SessionChangeReason.SessionLock);
 
-                // The stand-in runs three seconds; the poll sees it gone and the timeout of one
+                // The stand-in runs five seconds; the poll sees it gone and the timeout of one
                 // second launches it again.
-                ServiceRun.WaitFor(() => run.Count("started") == 2, 10);
+                ServiceRun.WaitFor(() => run.Count("started") == 2, 15);
                 Assert.Equal(new[] { "started", "exited", "started" },
                     run.ScreensaverEvents());
             }
