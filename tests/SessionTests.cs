@@ -12,7 +12,7 @@ namespace GlobalScreensaverService
         private static ServiceRun StartedRun(string pathCleanup = "1")
         {
             // The cache root is relative to the run's folder, which is the working directory.
-            var run = new ServiceRun("RD_LockedScreenSaverTimeOut=1", "RD_Path=cache", "RD_PathCleanup=" + pathCleanup);
+            var run = new ServiceRun("RD_LockedScreenSaverTimeOut=2", "RD_Path=cache", "RD_PathCleanup=" + pathCleanup);
             run.Host.Start();
             return run;
         }
@@ -39,11 +39,13 @@ namespace GlobalScreensaverService
             using (var run = StartedRun())
             {
                 run.Send(SessionChangeReason.SessionLogon);
+                var locked = Stopwatch.StartNew();
                 run.Send(SessionChangeReason.SessionLock);
 
-                // The stand-in runs five seconds; the poll sees it gone and the timeout of one
-                // second launches it again.
+                // The stand-in runs five seconds; a poll within a second sees it gone, and the
+                // timeout of two seconds launches it again.
                 ServiceRun.WaitFor(() => run.Count("started") == 2, 15);
+                Assert.InRange(locked.Elapsed.TotalSeconds, 6.5, 10);
                 Assert.Equal(new[] { "started", "exited", "started" },
                     run.ScreensaverEvents());
             }
@@ -61,7 +63,7 @@ namespace GlobalScreensaverService
 
                 ServiceRun.WaitFor(() => run.Count("ended") == 1, 5);
                 // Longer than a poll and the timeout together.
-                Thread.Sleep(3000);
+                Thread.Sleep(4000);
                 Assert.Equal(new[] { "started", "ended" },
                     run.ScreensaverEvents());
             }
