@@ -17,17 +17,22 @@ namespace GlobalScreensaverService
             return run;
         }
 
+        private static ServiceRun LockedRun(string pathCleanup = "1")
+        {
+            var run = StartedRun(pathCleanup);
+            // Under Mono the first event of a new user fails at the folder's ACL, after making
+            // the folder.
+            run.Send(SessionChangeReason.SessionLogon);
+            run.Send(SessionChangeReason.SessionLock);
+            ServiceRun.WaitFor(() => run.Count("started") == 1, 5);
+            return run;
+        }
+
         [Fact]
         public void LockLaunchesScreensaverForSessionUserAndMakesCacheFolder()
         {
-            using (var run = StartedRun())
+            using (var run = LockedRun())
             {
-                // Under Mono the first event of a new user fails at the folder's ACL, after
-                // making the folder.
-                run.Send(SessionChangeReason.SessionLogon);
-                run.Send(SessionChangeReason.SessionLock);
-
-                ServiceRun.WaitFor(() => run.Count("started") > 0, 5);
                 Assert.EndsWith(" started /u:root /d:" + Environment.MachineName, run.ScreensaverLines()[0]);
                 Assert.True(Directory.Exists(run.PlayerCache));
             }
@@ -36,36 +41,28 @@ namespace GlobalScreensaverService
         [Fact]
         public void ScreensaverThatExitsWhileLockedIsLaunchedAgainAfterTimeout()
         {
-            using (var run = StartedRun())
+            using (var run = LockedRun())
             {
-                run.Send(SessionChangeReason.SessionLogon);
-                var locked = Stopwatch.StartNew();
-                run.Send(SessionChangeReason.SessionLock);
-
+                var launched = Stopwatch.StartNew();
                 // The stand-in runs five seconds; a poll within a second sees it gone, and the
                 // timeout of two seconds launches it again.
                 ServiceRun.WaitFor(() => run.Count("started") == 2, 15);
-                Assert.InRange(locked.Elapsed.TotalSeconds, 6.5, 10);
-                Assert.Equal(new[] { "started", "exited", "started" },
-                    run.ScreensaverEvents());
+                Assert.InRange(launched.Elapsed.TotalSeconds, 6.5, 10);
+                Assert.Equal(new[] { "started", "exited", "started" }, run.ScreensaverEvents());
             }
         }
 
         [Fact]
         public void UnlockEndsScreensaverAndItStaysEnded()
         {
-            using (var run = StartedRun())
+            using (var run = LockedRun())
             {
-                run.Send(SessionChangeReason.SessionLogon);
-                run.Send(SessionChangeReason.SessionLock);
-                ServiceRun.WaitFor(() => run.Count("started") == 1, 5);
                 run.Send(SessionChangeReason.SessionUnlock);
 
                 ServiceRun.WaitFor(() => run.Count("ended") == 1, 5);
                 // Longer than a poll and the timeout together.
                 Thread.Sleep(4000);
-                Assert.Equal(new[] { "started", "ended" },
-                    run.ScreensaverEvents());
+                Assert.Equal(new[] { "started", "ended" }, run.ScreensaverEvents());
             }
         }
 
@@ -74,11 +71,8 @@ namespace GlobalScreensaverService
         [InlineData("0", true)]
         public void LogoffEndsScreensaverAndDeletesCacheFolderOnlyWhenCleanupIsOne(string pathCleanup, bool kept)
         {
-            using (var run = StartedRun(pathCleanup))
+            using (var run = LockedRun(pathCleanup))
             {
-                run.Send(SessionChangeReason.SessionLogon);
-                run.Send(SessionChangeReason.SessionLock);
-                ServiceRun.WaitFor(() => run.Count("started") == 1, 5);
                 run.Send(SessionChangeReason.SessionLogoff);
 
                 ServiceRun.WaitFor(() => run.Count("ended") == 1, 5);
