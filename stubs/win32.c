@@ -40,36 +40,32 @@ int CloseHandle(intptr_t handle)
     return 1;
 }
 
-int OpenProcessToken(intptr_t process, unsigned access, intptr_t *token)
+/* The token calls succeed only for the service's own token; anything else is refused. */
+static int owned(intptr_t handle, intptr_t own)
 {
-    if (process != CURRENT_PROCESS)
+    if (handle != own)
     {
         errno = EPERM;
         return 0;
     }
-    *token = getpid();
     return 1;
+}
+
+int OpenProcessToken(intptr_t process, unsigned access, intptr_t *token)
+{
+    *token = getpid();
+    return owned(process, CURRENT_PROCESS);
 }
 
 int DuplicateTokenEx(intptr_t token, unsigned access, void *attributes, int level, int type, intptr_t *newToken)
 {
-    if (token != getpid())
-    {
-        errno = EPERM;
-        return 0;
-    }
     *newToken = token;
-    return 1;
+    return owned(token, getpid());
 }
 
 int SetTokenInformation(intptr_t token, int infoClass, void *info, int length)
 {
-    if (token != getpid())
-    {
-        errno = EPERM;
-        return 0;
-    }
-    return 1;
+    return owned(token, getpid());
 }
 
 /* Runs the command line's first word, relative to the working directory, with the rest as its
@@ -87,7 +83,7 @@ int CreateProcessAsUser(intptr_t token, const char *application, const char *com
     }
     argv[argc] = NULL;
     pid_t pid;
-    int error = token == getpid() && argc > 0 ? posix_spawn(&pid, argv[0], NULL, NULL, argv, environ) : EPERM;
+    int error = owned(token, getpid()) && argc > 0 ? posix_spawn(&pid, argv[0], NULL, NULL, argv, environ) : EPERM;
     free(line);
     if (error != 0)
     {
