@@ -33,24 +33,27 @@ namespace GlobalScreensaverService
         /// </summary>
         protected override void OnCommitted(IDictionary savedState)
         {
-            ServiceController checkStatus = new ServiceController(GssServiceInstaller.ServiceName);
-            checkStatus.Start();
+            using (ServiceController checkStatus = new ServiceController(GssServiceInstaller.ServiceName))
+            {
+                checkStatus.Start();
+            }
         }
 
         public override void Uninstall(IDictionary stateServer)
         {
             try
             {
-                ServiceController checkStatus = new ServiceController(GssServiceInstaller.ServiceName);
-
-                // Stop throws on a service that is already stopped, so it is sent only otherwise.
-                if (checkStatus.Status != ServiceControllerStatus.Stopped && checkStatus.Status != ServiceControllerStatus.StopPending)
+                using (ServiceController checkStatus = new ServiceController(GssServiceInstaller.ServiceName))
                 {
-                    checkStatus.Stop();
-                }
+                    // Stop throws on a service that is already stopped, so it is sent only otherwise.
+                    if (checkStatus.Status != ServiceControllerStatus.Stopped && checkStatus.Status != ServiceControllerStatus.StopPending)
+                    {
+                        checkStatus.Stop();
+                    }
 
-                // Waits up to 20 seconds; a timeout throws and skips the cleanup below.
-                checkStatus.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(20000));
+                    // Waits up to 20 seconds; a timeout throws and skips the cleanup below.
+                    checkStatus.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(20000));
+                }
 
                 //
                 // Get rid of the event log source.
@@ -61,14 +64,16 @@ namespace GlobalScreensaverService
                 // Get rid of the Parameters setting we might have set.
                 // 
                 Microsoft.Win32.RegistryKey regLocalMachine = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey regSysytem = regLocalMachine.OpenSubKey("System");
-                Microsoft.Win32.RegistryKey regCurrentControlSet = regSysytem.OpenSubKey("CurrentControlSet");
-                Microsoft.Win32.RegistryKey regServices = regCurrentControlSet.OpenSubKey("Services");
+                using (Microsoft.Win32.RegistryKey regSysytem = regLocalMachine.OpenSubKey("System"))
+                using (Microsoft.Win32.RegistryKey regCurrentControlSet = regSysytem.OpenSubKey("CurrentControlSet"))
+                using (Microsoft.Win32.RegistryKey regServices = regCurrentControlSet.OpenSubKey("Services"))
                 // Only this last key is opened writable, since deleting its subtree needs write
                 // access.
-                Microsoft.Win32.RegistryKey regGssSubKey = regServices.OpenSubKey(GssServiceInstaller.ServiceName, true);
-
-                regGssSubKey.DeleteSubKeyTree("Parameters");
+                using (Microsoft.Win32.RegistryKey regGssSubKey = regServices.OpenSubKey(GssServiceInstaller.ServiceName, true))
+                {
+                    // A service that never had a Parameters key is no failure.
+                    regGssSubKey.DeleteSubKeyTree("Parameters", false);
+                }
             }
             catch (Exception e)
             {
