@@ -78,36 +78,37 @@ namespace GlobalScreensaverService
                 {
                     GssEventLog.Write2WindowsEventLog("Netpres.ini found at: " + _netpresInitLocation, EventLogEntryType.Information);
                     string netpresLine;
-                    var netpresInitReader = new StreamReader(_netpresInitLocation);
-
-                    while ((netpresLine = netpresInitReader.ReadLine()) != null)
+                    using (var netpresInitReader = new StreamReader(_netpresInitLocation))
                     {
-                        // The match is case-insensitive and may sit anywhere in the line. The
-                        // value is in seconds, so "RD_LockedScreenSaverTimeOut=30" gives 30000 ms.
-                        // A non-numeric value makes int.Parse throw, which stops the service from
-                        // starting.
-                        if (netpresLine.ToLower().Contains("RD_LockedScreenSaverTimeOut=".ToLower()))
+                        while ((netpresLine = netpresInitReader.ReadLine()) != null)
                         {
-                            GssEventLog.Write2WindowsEventLog(netpresLine, EventLogEntryType.Information);
-                            var indexOfEqualSign = netpresLine.IndexOf("=");
-                            var textAfterEqualSign = netpresLine.Substring(indexOfEqualSign + 1);
-                            _timeout = 1000*int.Parse(textAfterEqualSign);
-                        }
-                        else if (!netpresLine.ToLower().Contains("useRD_Path=".ToLower()))
-                        {
-                            if (netpresLine.ToLower().Contains("RD_Path=".ToLower()))
+                            // The match is case-insensitive and may sit anywhere in the line. The
+                            // value is in seconds, so "RD_LockedScreenSaverTimeOut=30" gives 30000 ms.
+                            // A non-numeric value makes int.Parse throw, which stops the service from
+                            // starting.
+                            if (netpresLine.ToLower().Contains("RD_LockedScreenSaverTimeOut=".ToLower()))
                             {
                                 GssEventLog.Write2WindowsEventLog(netpresLine, EventLogEntryType.Information);
                                 var indexOfEqualSign = netpresLine.IndexOf("=");
-                                // Everything after the first '=' is used as it stands, including
-                                // any trailing spaces.
-                                _citrixStore = netpresLine.Substring(indexOfEqualSign + 1);
+                                var textAfterEqualSign = netpresLine.Substring(indexOfEqualSign + 1);
+                                _timeout = 1000*int.Parse(textAfterEqualSign);
                             }
-                            else if (netpresLine.ToLower().Contains("RD_PathCleanup=".ToLower()))
+                            else if (!netpresLine.ToLower().Contains("useRD_Path=".ToLower()))
                             {
-                                GssEventLog.Write2WindowsEventLog(netpresLine, EventLogEntryType.Information);
-                                var indexOfEqualSign = netpresLine.IndexOf("=");
-                                _pathCleanup = netpresLine.Substring(indexOfEqualSign + 1);
+                                if (netpresLine.ToLower().Contains("RD_Path=".ToLower()))
+                                {
+                                    GssEventLog.Write2WindowsEventLog(netpresLine, EventLogEntryType.Information);
+                                    var indexOfEqualSign = netpresLine.IndexOf("=");
+                                    // Everything after the first '=' is used as it stands, including
+                                    // any trailing spaces.
+                                    _citrixStore = netpresLine.Substring(indexOfEqualSign + 1);
+                                }
+                                else if (netpresLine.ToLower().Contains("RD_PathCleanup=".ToLower()))
+                                {
+                                    GssEventLog.Write2WindowsEventLog(netpresLine, EventLogEntryType.Information);
+                                    var indexOfEqualSign = netpresLine.IndexOf("=");
+                                    _pathCleanup = netpresLine.Substring(indexOfEqualSign + 1);
+                                }
                             }
                         }
                     }
@@ -133,9 +134,6 @@ namespace GlobalScreensaverService
                         _pathCleanup = "1";
                         GssEventLog.Write2WindowsEventLog("No value found for RD_PathCleanup. Default (1) will be used.", EventLogEntryType.Warning);
                     }
-
-
-                    netpresInitReader.Close();
                 }
             }
             catch (Exception e)
@@ -165,54 +163,60 @@ namespace GlobalScreensaverService
                     return;
                 }
 
-                var sessionObject =
-                    _sessionObjects.Find(so => so.SessionId == changeDescription.SessionId);
-
-                // A session object is created on the first handled event for a session id. This
-                // also creates that user's cache folder.
-                if (sessionObject == null)
+                // Windows hands each session change to a pool thread, so changes can overlap; the
+                // timers' handlers take the same lock.
+                lock (_sessionObjects)
                 {
-                    sessionObject = InitSessionObject(changeDescription.SessionId);
-                    _sessionObjects.Add(sessionObject);
-                }
+                    var sessionObject =
+                        _sessionObjects.Find(so => so.SessionId == changeDescription.SessionId);
 
-                // get new changeDescription
-                sessionObject.ChangeDescription = changeDescription;
+                    // A session object is created on the first handled event for a session id. This
+                    // also creates that user's cache folder.
+                    if (sessionObject == null)
+                    {
+                        sessionObject = InitSessionObject(changeDescription.SessionId);
+                        _sessionObjects.Add(sessionObject);
+                    }
 
-                GssEventLog.Write2WindowsEventLog(changeDescription.Reason + " | " + changeDescription.SessionId + " | " +
-                                                  sessionObject.DomainName +
-                                                  @"\" + sessionObject.UserName, EventLogEntryType.Information);
+                    // get new changeDescription
+                    sessionObject.ChangeDescription = changeDescription;
 
-                // ChangeDescription is updated before this switch, so the polling handler already
-                // sees the new reason.
-                switch (changeDescription.Reason)
-                {
-                    case SessionChangeReason.SessionLock:
-                        CreatePlayerCacheDirectory(sessionObject);
-                        StartScreensaver(sessionObject);
-                        break;
-                    case SessionChangeReason.SessionUnlock:
-                        // The timeout is stopped first. Once the process ends, the polling handler
-                        // sees SessionUnlock and does not rearm it.
-                        sessionObject.TimeoutTimer.Stop();
-                        StopScreensaver(sessionObject);
-                        break;
-                    case SessionChangeReason.SessionLogoff:
-                        // Both timers are stopped before the process is killed, so neither handler
-                        // can restart the screensaver after logoff.
-                        sessionObject.TimeoutTimer.Stop();
-                        sessionObject.PollingTimer.Stop();
-                        StopScreensaver(sessionObject);
-                        if (_pathCleanup == "1" && Directory.Exists(sessionObject.PlayerCache))
-                        {
-                            Directory.Delete(sessionObject.PlayerCache, true);
-                        }
-                        // Removing the object means a later logon that reuses this session id gets
-                        // a fresh object for the new user.
-                        _sessionObjects.Remove(sessionObject);
-                        break;
-                    case SessionChangeReason.SessionLogon:
-                        break;
+                    GssEventLog.Write2WindowsEventLog(changeDescription.Reason + " | " + changeDescription.SessionId + " | " +
+                                                      sessionObject.DomainName +
+                                                      @"\" + sessionObject.UserName, EventLogEntryType.Information);
+
+                    // ChangeDescription is updated before this switch, so the polling handler already
+                    // sees the new reason.
+                    switch (changeDescription.Reason)
+                    {
+                        case SessionChangeReason.SessionLock:
+                            CreatePlayerCacheDirectory(sessionObject);
+                            StartScreensaver(sessionObject);
+                            break;
+                        case SessionChangeReason.SessionUnlock:
+                            // The timeout is stopped first. Once the process ends, the polling handler
+                            // sees SessionUnlock and does not rearm it.
+                            sessionObject.TimeoutTimer.Stop();
+                            StopScreensaver(sessionObject);
+                            break;
+                        case SessionChangeReason.SessionLogoff:
+                            // Both timers are stopped before the process is killed, so neither handler
+                            // can restart the screensaver after logoff.
+                            sessionObject.TimeoutTimer.Stop();
+                            sessionObject.PollingTimer.Stop();
+                            StopScreensaver(sessionObject);
+                            // Removing the object means a later logon that reuses this session id gets
+                            // a fresh object for the new user, even when the folder below can't be
+                            // deleted.
+                            _sessionObjects.Remove(sessionObject);
+                            if (_pathCleanup == "1" && Directory.Exists(sessionObject.PlayerCache))
+                            {
+                                Directory.Delete(sessionObject.PlayerCache, true);
+                            }
+                            break;
+                        case SessionChangeReason.SessionLogon:
+                            break;
+                    }
                 }
             }
             catch (Exception e)
@@ -268,24 +272,41 @@ namespace GlobalScreensaverService
             // idle time.
             sessionObject.TimeoutTimer.Elapsed += delegate
             {
-                sessionObject.TimeoutTimer.Stop();
-                StartScreensaver(sessionObject);
+                lock (_sessionObjects)
+                {
+                    // A session change that stopped the timer while this handler waited for the
+                    // lock wins: nothing is launched.
+                    if (!sessionObject.TimeoutTimer.Enabled)
+                    {
+                        return;
+                    }
+                    sessionObject.TimeoutTimer.Stop();
+                    StartScreensaver(sessionObject);
+                }
             };
             // Checks every second whether the screensaver process is alive. When it has exited
             // while the session is still locked, the timeout timer is armed, giving the cycle:
             // screensaver runs, exits, waits _timeout ms, restarts.
             sessionObject.PollingTimer.Elapsed += delegate
             {
-                var active = ScreensaverActive(sessionObject);
-                if (active)
+                lock (_sessionObjects)
                 {
-                    sessionObject.PollingTimer.Start();
-                }
-                else
-                {
-                    sessionObject.PollingTimer.Stop();
-                    if (sessionObject.ChangeDescription.Reason != SessionChangeReason.SessionUnlock)
-                        sessionObject.TimeoutTimer.Start();
+                    // Stopped at logoff while this handler waited for the lock: nothing is rearmed.
+                    if (!sessionObject.PollingTimer.Enabled)
+                    {
+                        return;
+                    }
+                    var active = ScreensaverActive(sessionObject);
+                    if (active)
+                    {
+                        sessionObject.PollingTimer.Start();
+                    }
+                    else
+                    {
+                        sessionObject.PollingTimer.Stop();
+                        if (sessionObject.ChangeDescription.Reason != SessionChangeReason.SessionUnlock)
+                            sessionObject.TimeoutTimer.Start();
+                    }
                 }
             };
             return sessionObject;
@@ -374,7 +395,8 @@ namespace GlobalScreensaverService
             // Stopping a pending timeout first prevents it from launching a second instance.
             sessionObject.TimeoutTimer.Stop();
             var injectProcess = new InjectProcess();
-            var injectThis = _screenSaver + " /u:" + sessionObject.UserName + " /d:" + sessionObject.DomainName;
+            // Quoted, as an account name may hold spaces.
+            var injectThis = _screenSaver + " /u:\"" + sessionObject.UserName + "\" /d:\"" + sessionObject.DomainName + "\"";
             try
             {
                 // Launched on the Winlogon desktop of the user's session, so it shows on the lock

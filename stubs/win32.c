@@ -69,18 +69,38 @@ int SetTokenInformation(intptr_t token, int infoClass, void *info, int length)
 }
 
 /* Runs the command line's first word, relative to the working directory, with the rest as its
-   arguments. */
+   arguments. Words are split as a Windows program's C runtime splits them: at spaces outside
+   double quotes, which are dropped. */
 int CreateProcessAsUser(intptr_t token, const char *application, const char *commandLine, void *processAttributes,
                         void *threadAttributes, int inheritHandles, unsigned flags, void *environment,
                         const char *directory, void *startupInfo, PROCESS_INFORMATION *information)
 {
-    char *line = strdup(commandLine);
+    char *line = strdup(commandLine), *out = line;
     char *argv[64];
-    int argc = 0;
-    for (char *word = strtok(line, " "); word != NULL && argc < 63; word = strtok(NULL, " "))
+    int argc = 0, inWord = 0, quoted = 0;
+    for (const char *in = line; *in != '\0'; in++)
     {
-        argv[argc++] = word;
+        if (*in == ' ' && !quoted)
+        {
+            *out++ = '\0';
+            inWord = 0;
+            continue;
+        }
+        if (!inWord && argc < 63)
+        {
+            argv[argc++] = out;
+        }
+        inWord = 1;
+        if (*in == '"')
+        {
+            quoted = !quoted;
+        }
+        else
+        {
+            *out++ = *in;
+        }
     }
+    *out = '\0';
     argv[argc] = NULL;
     pid_t pid;
     int error = owned(token, getpid()) && argc > 0 ? posix_spawn(&pid, argv[0], NULL, NULL, argv, environ) : EPERM;
