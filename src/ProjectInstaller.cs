@@ -64,8 +64,8 @@ namespace GlobalScreensaverService
                 // Get rid of the Parameters setting we might have set.
                 // 
                 Microsoft.Win32.RegistryKey regLocalMachine = Microsoft.Win32.Registry.LocalMachine;
-                using (Microsoft.Win32.RegistryKey regSysytem = regLocalMachine.OpenSubKey("System"))
-                using (Microsoft.Win32.RegistryKey regCurrentControlSet = regSysytem.OpenSubKey("CurrentControlSet"))
+                using (Microsoft.Win32.RegistryKey regSystem = regLocalMachine.OpenSubKey("System"))
+                using (Microsoft.Win32.RegistryKey regCurrentControlSet = regSystem.OpenSubKey("CurrentControlSet"))
                 using (Microsoft.Win32.RegistryKey regServices = regCurrentControlSet.OpenSubKey("Services"))
                 // Only this last key is opened writable, since deleting its subtree needs write
                 // access.
