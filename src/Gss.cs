@@ -21,7 +21,7 @@ namespace GlobalScreensaverService
         private const string LpDesktop = @"WinSta0\Winlogon";
 
         private readonly List<SessionObject> _sessionObjects = new List<SessionObject>();
-        private string _netpresInitLocation;
+        private string _netpresIniLocation;
         private int _timeout;
         private string _citrixStore;
         private IContainer components;
@@ -64,11 +64,11 @@ namespace GlobalScreensaverService
                         "Screensaver not installed. Install the Cylerio screensaver and restart the service.\nFile not found: " + _screenSaver);
                 }
 
-                _netpresInitLocation = Path.Combine(windir, "netpres.ini");
+                _netpresIniLocation = Path.Combine(windir, "netpres.ini");
 
-                if (!File.Exists(_netpresInitLocation))
+                if (!File.Exists(_netpresIniLocation))
                 {
-                    GssEventLog.Write2WindowsEventLog(_netpresInitLocation + @" not found.", EventLogEntryType.Warning);
+                    GssEventLog.Write2WindowsEventLog(_netpresIniLocation + @" not found.", EventLogEntryType.Warning);
                     _timeout = DefaultTimeout;
                     _citrixStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                         "Cylerio\\gss");
@@ -76,11 +76,11 @@ namespace GlobalScreensaverService
                 }
                 else
                 {
-                    GssEventLog.Write2WindowsEventLog("Netpres.ini found at: " + _netpresInitLocation, EventLogEntryType.Information);
+                    GssEventLog.Write2WindowsEventLog("Netpres.ini found at: " + _netpresIniLocation, EventLogEntryType.Information);
                     string netpresLine;
-                    using (var netpresInitReader = new StreamReader(_netpresInitLocation))
+                    using (var netpresIniReader = new StreamReader(_netpresIniLocation))
                     {
-                        while ((netpresLine = netpresInitReader.ReadLine()) != null)
+                        while ((netpresLine = netpresIniReader.ReadLine()) != null)
                         {
                             // The match is case-insensitive and may sit anywhere in the line. The
                             // value is in seconds, so "RD_LockedScreenSaverTimeOut=30" gives 30000 ms.
