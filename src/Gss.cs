@@ -314,11 +314,7 @@ namespace GlobalScreensaverService
 
         private static void CreatePlayerCacheDirectory(SessionObject sessionObject)
         {
-            var playerCache = sessionObject.PlayerCache;
-            var domainName = sessionObject.DomainName;
-            var userName = sessionObject.UserName;
-
-            CreatePlayerCacheDirectory(playerCache, domainName, userName);
+            CreatePlayerCacheDirectory(sessionObject.PlayerCache, sessionObject.DomainName, sessionObject.UserName);
         }
 
         private static void CreatePlayerCacheDirectory(string path, string domain, string user)
